@@ -1,0 +1,19 @@
+// Stand-in for the host's bridge assembly CtxNetworkingCli: the client interface that the host calls, and its response.
+using System.Collections.Generic;
+using System.Net;
+
+namespace CtxNetworkingCli
+{
+    public interface ISocksHttpClientCli
+    {
+        void SetSocksParameters(string staTicket, string socksServerUrl);
+        HttpResponseCli SendAndGetResponse(string method, string requestUrl, Dictionary<string, string> headers, string postData);
+    }
+
+    public class HttpResponseCli
+    {
+        public HttpStatusCode HttpCode { get; set; }
+        public List<string> Headers { get; set; } = new();
+        public string Body { get; set; } = "";
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the host's bridge assembly CtxUtilsCli: the logger that the host hands in.
+namespace CtxUtilsCli
+{
+    public interface ICtxUtilsLoggerDelegateCli
+    {
+        void LogInfo(string message);
+        void LogWarning(string message);
+        void LogError(string message);
+    }
+}
