@@ -1,4 +1,3 @@
-// Usage: GATEWAY_URL TICKET REQUEST_URL [METHOD [POST_DATA]]
 using CtxUtilsCli;
 using libctxutilsWinDotNet;
 using System;
@@ -7,9 +6,7 @@ using System.Collections.Generic;
 using var client = new SocksHttpClient(new ConsoleLogger(), args[1], args[0]);
 client.OnConnectionResetRequired += (sender, e) => Console.WriteLine("Connection reset required");
 var response = client.SendAndGetResponse(args.Length > 3 ? args[3] : "GET", args[2], new Dictionary<string, string>(), args.Length > 4 ? args[4] : "");
-Console.WriteLine((int)response.HttpCode);
-response.Headers.ForEach(Console.WriteLine);
-Console.WriteLine($"\n{response.Body}");
+Console.WriteLine($"{(int)response.HttpCode}\n{string.Join("\n", response.Headers)}\n\n{response.Body}");
 
 public class ConsoleLogger : ICtxUtilsLoggerDelegateCli
 {

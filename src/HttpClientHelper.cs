@@ -10,12 +10,8 @@ namespace libctxutilsWinDotNet
 {
     public static class HttpClientHelper
     {
-        public class HttpResponse
+        public record HttpResponse(HttpStatusCode HttpStatusCode, List<string> Headers, string Body)
         {
-            public HttpStatusCode HttpStatusCode { get; set; }
-            public List<string> Headers { get; } = new();
-            public string Body { get; set; } = "";
-
             public override string ToString() => $"{HttpStatusCode}\n{string.Join("\n", Headers)}";
         }
 
@@ -33,15 +29,16 @@ namespace libctxutilsWinDotNet
             return request.Append("\r\n").Append(postData).ToString();
         }
 
-        // Reads one response and not a byte more: the stream carries what follows.
+        // Reads one response and not a byte more.
         public static HttpResponse ReadHttpResponse(Stream stream, bool readToEndWithoutLength)
         {
-            var response = new HttpResponse { HttpStatusCode = (HttpStatusCode)int.Parse(ReadLine(stream).Split(' ')[1]) };
+            var status = (HttpStatusCode)int.Parse(ReadLine(stream).Split(' ')[1]);
+            var lines = new List<string>();
             for (var line = ReadLine(stream); line != ""; line = ReadLine(stream))
             {
-                response.Headers.Add(line);
+                lines.Add(line);
             }
-            var headers = response.Headers.Select(h => h.Split(':', 2)).ToLookup(h => h[0], h => h[1].Trim(), StringComparer.OrdinalIgnoreCase);
+            var headers = lines.Select(h => h.Split(':', 2)).ToLookup(h => h[0], h => h[1].Trim(), StringComparer.OrdinalIgnoreCase);
 
             var body = new MemoryStream();
             if (headers["Transfer-Encoding"].Any(v => v.EndsWith("chunked")))
@@ -62,8 +59,7 @@ namespace libctxutilsWinDotNet
             {
                 stream.CopyTo(body);
             }
-            response.Body = Encoding.UTF8.GetString(body.ToArray());
-            return response;
+            return new HttpResponse(status, lines, Encoding.UTF8.GetString(body.ToArray()));
         }
 
         public static Uri? GetProxyUrl(Uri url)

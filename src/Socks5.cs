@@ -27,7 +27,6 @@ namespace libctxutilsWinDotNet
 
             var name = Encoding.ASCII.GetBytes(host);
             _stream.Write([5, 1, 0, 3, (byte)name.Length, .. name, (byte)(port >> 8), (byte)port]);
-            _stream.Flush();
             reply = Read(4);
             if (reply[0] != 5 || reply[1] != 0)
             {
@@ -40,15 +39,7 @@ namespace libctxutilsWinDotNet
         private byte[] Read(int count)
         {
             var buffer = new byte[count];
-            try
-            {
-                _stream.ReadExactly(buffer);
-            }
-            catch (EndOfStreamException)
-            {
-                throw Fail(Socks5Error.PREMATURE_EOF);
-            }
-            return buffer;
+            return _stream.ReadAtLeast(buffer, count, false) < count ? throw Fail(Socks5Error.PREMATURE_EOF) : buffer;
         }
 
         private static Exception Fail(Socks5Error error) => new Exception($"SOCKS5 CONNECT failed: {error}");

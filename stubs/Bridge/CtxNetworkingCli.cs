@@ -1,4 +1,4 @@
-// Stand-in for the host's bridge assembly CtxNetworkingCli: the client interface that the host calls, and its response.
+// Stand-in for the host's bridge assembly CtxNetworkingCli.
 using System.Collections.Generic;
 using System.Net;
 

@@ -1,4 +1,4 @@
-// Stand-in for the host's bridge assembly CtxUtilsCli: the logger that the host hands in.
+// Stand-in for the host's bridge assembly CtxUtilsCli.
 namespace CtxUtilsCli
 {
     public interface ICtxUtilsLoggerDelegateCli

@@ -1,7 +1,6 @@
 // Stand-in for the secure gateway: TLS, then SOCKS5 CONNECT to the server that the ticket names. Usage: PORT TICKET HOST:PORT ...
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
@@ -12,39 +11,32 @@ using System.Threading.Tasks;
 
 namespace Gateway
 {
-    public class GatewayServer
+    public static class GatewayServer
     {
-        public static readonly X509Certificate2 Certificate = X509Certificate2.CreateFromPemFile(Path.Combine(AppContext.BaseDirectory, "localhost.pem"));
-
-        private readonly TcpListener _listener;
-        private readonly Dictionary<string, string> _tickets;
-
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public GatewayServer(int port, Dictionary<string, string> tickets)
-        {
-            _listener = new TcpListener(IPAddress.Loopback, port);
-            _tickets = tickets;
-            _listener.Start();
-            _ = AcceptAsync();
-        }
+        public static readonly X509Certificate2 Certificate = X509Certificate2.CreateFromPemFile(AppContext.BaseDirectory + "localhost.pem");
 
         public static Task Main(string[] args)
         {
-            var gateway = new GatewayServer(int.Parse(args[0]), args.Skip(1).Chunk(2).ToDictionary(p => p[0], p => p[1]));
-            Console.WriteLine($"Gateway listening on https://localhost:{gateway.Port}");
+            Start(int.Parse(args[0]), args.Skip(1).Chunk(2).ToDictionary(p => p[0], p => p[1]));
+            Console.WriteLine($"Gateway listening on port {args[0]}");
             return Task.Delay(-1);
         }
 
-        private async Task AcceptAsync()
+        public static int Start(int port, Dictionary<string, string> tickets)
         {
-            while (true)
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Task.Run(async () =>
             {
-                _ = ServeAsync(await _listener.AcceptTcpClientAsync());
-            }
+                while (true)
+                {
+                    _ = ServeAsync(await listener.AcceptTcpClientAsync(), tickets);
+                }
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
-        private async Task ServeAsync(TcpClient client)
+        private static async Task ServeAsync(TcpClient client, Dictionary<string, string> tickets)
         {
             using var tls = new SslStream(client.GetStream());
             await tls.AuthenticateAsServerAsync(Certificate);
@@ -58,7 +50,7 @@ namespace Gateway
 
             using var server = new TcpClient();
             byte code = 2;
-            if (_tickets.TryGetValue(Encoding.ASCII.GetString(buffer, 0, length), out var target))
+            if (tickets.TryGetValue(Encoding.ASCII.GetString(buffer, 0, length), out var target))
             {
                 var hostAndPort = target.Split(':');
                 code = await server.ConnectAsync(hostAndPort[0], int.Parse(hostAndPort[1])).ContinueWith(t => (byte)(t.IsFaulted ? 5 : 0));
