@@ -184,11 +184,12 @@ namespace libctxutilsWinDotNet
                 return SetupStreamWithNoProxy(url);
             }
 
+            TcpClient? tcpClient = null;
             try
             {
                 _logger.LogInfo($"Contacting {url.Host}:{url.Port} (using proxy {proxyUrl.Host}:{proxyUrl.Port})");
 
-                var tcpClient = new TcpClient(proxyUrl.Host, proxyUrl.Port);
+                tcpClient = new TcpClient(proxyUrl.Host, proxyUrl.Port);
                 var retval = tcpClient.GetStream();
 
                 string proxyHeaders =
@@ -215,6 +216,7 @@ namespace libctxutilsWinDotNet
             catch (Exception e)
             {
                 _logger.LogError($"Failed to set up CONNECT proxy: {e}");
+                tcpClient?.Dispose();
                 return SetupStreamWithNoProxy(url);
             }
         }
