@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using CtxUtilsCli;
-
 namespace libctxutilsWinDotNet
 {
     public enum Socks5Error : byte

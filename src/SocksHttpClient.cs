@@ -204,7 +204,7 @@ namespace libctxutilsWinDotNet
                 retval.Flush();
 
                 var response = HttpClientHelper.ReadHttpResponse(retval, false);
-                _logger.LogInfo($"Proxy response:\n{response.ToString()}");
+                _logger.LogInfo($"Proxy response:\n{response}");
 
                 if (response.HttpStatusCode != HttpStatusCode.OK)
                 {
